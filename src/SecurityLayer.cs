@@ -1,0 +1,9 @@
+using System.Web;
+
+namespace FileServer
+{
+    public class SecurityLayer
+    {
+
+    }
+}
