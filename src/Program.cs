@@ -43,6 +43,8 @@ class Program {
     // 将UserSettings.Interfaces.*映射为 Web API
     app.MapInterfaces(userSettings, "/ApiList"); 
 
+    // 响应 .html 页面：其中 script 和 link 链接加上版本号(禁止缓存)
+    app.MapWhen(ctx => ctx.Request.Path.Value?.EndsWith(".html") ?? false, b => b.UseMiddleware<DhtmlHandler>(webDir));
     // 响应静态文件(html, js)
     app.UseStaticFiles(new StaticFileOptions {
       FileProvider = new PhysicalFileProvider(webDir)

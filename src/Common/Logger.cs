@@ -45,7 +45,7 @@ namespace FileServer.Common
     public static string Read(int limit = 200)
     {
       using (var file = File.Open(path, FileMode.Open, FileAccess.Read, FileShare.Read))
-      using (var reader = new StreamReader(file))
+      using (var reader = new StreamReader(file, Encoding.GetEncoding(936)))
       {
         var sb = new StringBuilder(8192);
         // Splitting on '\n' leaves the '\r' of each stored line, which Trim removes.

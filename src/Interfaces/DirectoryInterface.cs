@@ -21,7 +21,7 @@ namespace FileServer.Interfaces {
     public string Tree() {
       string dir = conf["userDir"]!;
       return new DirNode(dir).ToJsonString()
-        .Replace(dir ?? "", "\\").Replace(@"\\", @"\").Replace(@"\", @"/");
+        .Replace(dir ?? "", "\\").Replace('/', '\\').Replace(@"\\", @"\").Replace(@"\", @"/");
     }
     // 指定UserSettings.UserDir下的目录路径（子目录 "xxx"; 上级目录 <=dir/..）
     [API(API.HttpMethod.NONE), ApiTest("dir=shared")]

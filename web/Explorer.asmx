@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" CodeBehind="Explorer.asmx.cs" Class="FileServer.Explorer" %>
