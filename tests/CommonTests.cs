@@ -23,6 +23,9 @@ namespace FileServer.Tests {
       Assert.DoesNotContain("first", last);
       Assert.Contains(" W T: 中文", last);
       Assert.Contains(" E T: third", last);
+      string longMsg = new string('长', 5000); // 超过写入缓冲区
+      Logger.Error("T", longMsg);
+      Assert.Contains(longMsg, File.ReadAllText(file, Encoding.GetEncoding(936)));
       Directory.Delete(dir, true);
     }
 
@@ -32,6 +35,7 @@ namespace FileServer.Tests {
       Assert.Equal(0x374B, HexHelper.CRC16(bytes, 0, bytes.Length)); // Modbus 0x4B37，高低字节交换
       Assert.Equal("313233", HexHelper.Bytes2Hex(bytes, 0, 3));
       Assert.Equal(new byte[] { 0x01, 0xAB, 0xFF }, HexHelper.Hex2Bytes("01ABFF"));
+      Assert.Equal(new byte[] { 0xAB }, HexHelper.Hex2Bytes("ab")); // Validate 接受小写
       Assert.True(HexHelper.Validate("01ab"));
       Assert.False(HexHelper.Validate("01A"));
       Assert.False(HexHelper.Validate("0G"));

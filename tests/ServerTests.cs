@@ -107,7 +107,7 @@ namespace FileServer.Tests {
     public async Task Download_FileAsAttachment_OutsideUrootRefused() {
       var resp = await http.GetAsync("/Download?url=/shared/~1.txt");
       Assert.Equal(File.ReadAllText(Path.Combine(root, "uroot", "shared", "~1.txt")), await resp.Content.ReadAsStringAsync());
-      Assert.Equal("attachment; filename=%7e1.txt", resp.Content.Headers.GetValues("Content-Disposition").Single());
+      Assert.Equal("attachment; filename=%7e1.txt; filename*=UTF-8''~1.txt", resp.Content.Headers.GetValues("Content-Disposition").Single());
       await AssertError(await http.GetAsync("/Download?url=/../appsettings.json"), "File '/../appsettings.json' not found.");
     }
 

@@ -156,10 +156,16 @@ namespace FileServer
             {
                 string fileFullName = ResolveUnderRoot(file);
                 System.IO.Stream fs = System.IO.File.OpenWrite(fileFullName);
-                fs.Position = begin;
-                fs.Write(data, 0, (int)len);
-                fs.Flush();
-                fs.Close();
+                try
+                {
+                    fs.Position = begin;
+                    fs.Write(data, 0, (int)len);
+                    fs.Flush();
+                }
+                finally
+                {
+                    fs.Close();
+                }
                 fs = null;
                 return "ok";
             }

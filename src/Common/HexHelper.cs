@@ -11,7 +11,7 @@ namespace FileServer.Common {
       var bytes = new byte[N];
       for (int i = 0; i < N; i++) {
         int N2 = i << 1; // *2
-        int v = (CHAR16.IndexOf(hex[N2]) << 4) + CHAR16.IndexOf(hex[N2 + 1]);
+        int v = (CHAR16.IndexOf(char.ToUpper(hex[N2])) << 4) + CHAR16.IndexOf(char.ToUpper(hex[N2 + 1]));
         bytes[i] = (byte)v;
       }
       return bytes;

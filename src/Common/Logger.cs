@@ -93,7 +93,7 @@ namespace FileServer.Common
       using (var f = File.Open(path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
       using (var writer = codepage == null ? new StreamWriter(f) : new StreamWriter(f, Encoding.GetEncoding(codepage ?? 65001)))
       {
-        writer.WriteAsync(msg);
+        writer.Write(msg);
         writer.Close();
         f.Close();
       }

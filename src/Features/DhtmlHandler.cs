@@ -23,12 +23,12 @@ namespace FileServer.Features {
     public async Task Invoke(HttpContext ctx) {
       var resp = ctx.Response;
       // 重新整理调整HTML文件，主要更新 script 和 link 链接
-      Render(resp);
+      await Render(resp);
       // 继续执行后续管道
       await next(ctx);
     }
     // 显示HTML之前，处理HTML文件的 script 和 link 链接，禁止缓存
-    private void Render(HttpResponse resp) {
+    private async Task Render(HttpResponse resp) {
       string path = WebDir + resp.HttpContext.Request.Path.Value;
       if (File.Exists(path)) {
         string html = File.ReadAllText(path);
@@ -38,7 +38,7 @@ namespace FileServer.Features {
           matches.Add((match.Index, match.Length));
         }
         html = Replace(html, matches);
-        WriteAsync(resp, html);
+        await WriteAsync(resp, html);
       } else {
         throw new HttpRequestException("File Not Found!", null, HttpStatusCode.NotFound);
       }
@@ -71,12 +71,12 @@ namespace FileServer.Features {
       return html;
     }
     // 显示HTML文件内容，忽略输出异常
-    private void WriteAsync(HttpResponse resp, string html) {
+    private async Task WriteAsync(HttpResponse resp, string html) {
       try {
         resp.ContentType = @"text/html"; // 这个只是针对IIS 双BOM的问题
         resp.ContentLength = Encoding.UTF8.GetByteCount(html);
 
-        resp.WriteAsync(html);
+        await resp.WriteAsync(html);
       } catch (Exception ex) {
         Logger.Error("DhtmlHandler", ex);
       }

@@ -160,7 +160,7 @@ namespace FileServer.Interfaces {
         }
       }
       public string ToJsonString() {
-        return $"{{ \"Folder\": {(Folder? "true": "false")}, \"Name\": \"{Name}\", \"Length\": {Length}, \"CreationTime\": \"{CreationTime:yyMMdd HH:mm:ss}\", \"LastWriteTime\": \"{LastWriteTime:yyMMdd HH:mm:ss}\" }}";
+        return $"{{ \"Folder\": {(Folder? "true": "false")}, \"Name\": \"{JsonEncodedText.Encode(Name, JavaScriptEncoder.UnsafeRelaxedJsonEscaping)}\", \"Length\": {Length}, \"CreationTime\": \"{CreationTime:yyMMdd HH:mm:ss}\", \"LastWriteTime\": \"{LastWriteTime:yyMMdd HH:mm:ss}\" }}";
       }
     }
   }

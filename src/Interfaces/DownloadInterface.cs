@@ -10,7 +10,7 @@ namespace FileServer.Interfaces {
     [API("/Download"), ApiTest("url=/shared/~1.txt")]
     public Task Download(HttpResponse resp, string url) {
       resp.ContentType = "application/octet-stream";
-      resp.Headers["Content-Disposition"] = "attachment; filename=" + HttpUtility.UrlEncode(Path.GetFileName(url), Encoding.UTF8);
+      resp.Headers["Content-Disposition"] = "attachment; filename=" + HttpUtility.UrlEncode(Path.GetFileName(url), Encoding.UTF8) + "; filename*=UTF-8''" + Uri.EscapeDataString(Path.GetFileName(url));
       string path = conf["userDir"] + "/" + url;
       if (IsUnderUserDir(path) && File.Exists(path)) {
         resp.ContentLength = new FileInfo(path).Length;
