@@ -83,12 +83,12 @@ namespace FileServer.Common
         File.Create(path).Close();
       BackupAndRecreateWhileNewDay();
       // Code page 936 needs its encoding provider registered, or GetEncoding fails.
-      SafeWriteAsync(msg, 936);
+      SafeWrite(msg, 936);
     }
     /// <summary>
     /// 文件存在且被其他程序打开时会发生异常
     /// </summary>
-    static void SafeWriteAsync(string msg, int? codepage = null)
+    static void SafeWrite(string msg, int? codepage = null)
     {
       using (var f = File.Open(path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
       using (var writer = codepage == null ? new StreamWriter(f) : new StreamWriter(f, Encoding.GetEncoding(codepage ?? 65001)))
