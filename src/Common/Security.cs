@@ -8,8 +8,8 @@ namespace FileServer.Common
   {
     public static string MD5Hash(string str)
     {
-      var f = MD5.Create();
-      var bytes = f.ComputeHash(Encoding.UTF8.GetBytes(str));
+      var md5 = MD5.Create();
+      var bytes = md5.ComputeHash(Encoding.UTF8.GetBytes(str));
       // The hash is returned as hex text of all 16 bytes.
       return HexHelper.Bytes2Hex(bytes, 0, bytes.Length);
     }

@@ -79,12 +79,12 @@ namespace FileServer.Features {
       var ms = inst.GetType().GetMethods().ToList();
       var cls = inst.GetType().GetCustomAttribute<API>();
       ms.FindAll(m=>m.GetCustomAttributes().Any(a=>a is API)).ForEach(m => {
-        var at = m.GetCustomAttributes().ToList().Find(a => a is API) as API;
-        var aa = m.GetCustomAttributes().ToList().Find(a => a is ApiTest) as ApiTest;
-        if (at != null) {
-          string path = cls?.Path + (at.Path ?? "/" + m.Name);
-          var method = at.Method != API.HttpMethod.NONE ? at.Method : cls != null && cls.Method != API.HttpMethod.NONE ? cls.Method : API.HttpMethod.GET;
-          apis.Add($"{method}:{path}" + (aa != null ? $":{aa?.Parameters}" : ""));
+        var api = m.GetCustomAttributes().ToList().Find(a => a is API) as API;
+        var test = m.GetCustomAttributes().ToList().Find(a => a is ApiTest) as ApiTest;
+        if (api != null) {
+          string path = cls?.Path + (api.Path ?? "/" + m.Name);
+          var method = api.Method != API.HttpMethod.NONE ? api.Method : cls != null && cls.Method != API.HttpMethod.NONE ? cls.Method : API.HttpMethod.GET;
+          apis.Add($"{method}:{path}" + (test != null ? $":{test.Parameters}" : ""));
           MapOneDelegate(
             app: app,
             method: method,
@@ -104,7 +104,7 @@ namespace FileServer.Features {
     private Type GetDelegateType(MethodInfo method) {
       List<Type> types = new(method.GetParameters().Select(p => p.ParameterType));
       types.Add(method.ReturnType);
-      return System.Linq.Expressions.Expression.GetFuncType(types.ToArray());
+      return Expression.GetFuncType(types.ToArray());
     }
   }
 }

@@ -21,7 +21,7 @@ namespace FileServer.Interfaces {
     public string Tree() {
       string dir = conf["userDir"]!;
       return new DirNode(dir).ToJsonString()
-        .Replace(dir ?? "", "\\").Replace('/', '\\').Replace(@"\\", @"\").Replace(@"\", @"/");
+        .Replace(dir, "\\").Replace('/', '\\').Replace(@"\\", @"\").Replace(@"\", @"/");
     }
     // 指定UserSettings.UserDir下的目录路径（子目录 "xxx"; 上级目录 <=dir/..）
     [API(API.HttpMethod.NONE), ApiTest("dir=shared")]
@@ -31,20 +31,20 @@ namespace FileServer.Interfaces {
         StringBuilder sb = new(2000);
         Directory.GetFiles(path).ToList().ForEach(f => sb.AppendLine(new FileNode(f).ToJsonString()));
         string s = $"[{sb.ToString().Trim().Replace('\n', ',')}]";
-        Logger.Info(this, s??"");
+        Logger.Info(this, s);
         return s;
       }
-      throw new Exception($"Directory not found!");
+      throw new Exception("Directory not found!");
     }
     // 上传一个文件到指定目录中
     [API(API.HttpMethod.POST), ApiTest("dir=shared")]
-    public async Task<bool> Upload(HttpRequest rqst) {
-      string? dir = rqst.Form["dir"];
-      string? pwd = rqst.Headers["PWD"];
-      if (!Validate(dir!, pwd!, rqst.Form.Files, out string msg)) {
+    public async Task<bool> Upload(HttpRequest req) {
+      string? dir = req.Form["dir"];
+      string? pwd = req.Headers["PWD"];
+      if (!Validate(dir!, pwd!, req.Form.Files, out string msg)) {
         throw new Exception(msg);
       }
-      return await Save(rqst.Form.Files[0], dir!);
+      return await Save(req.Form.Files[0], dir!);
     }
     private bool Validate(string dir, string pwd, IFormFileCollection files, out string msg) {
       msg = "";
