@@ -19,27 +19,27 @@ class Program {
     string baseDir = app.Environment.EnvironmentName == "Development" || isRunAsIIS ?
       app.Environment.ContentRootPath : // 以 IIS 启动, 或 Studio/VSCode 中启动
       Path.GetDirectoryName(Environment.ProcessPath)!; // 以命令行启动
-    Logger.Rebase(baseDir ?? "");
+    Logger.Rebase(baseDir);
 
-    string webDir = Path.Combine(baseDir ?? "", "wwwroot"); // 静态文件(html, js)所在路径，与baseDir不同
+    string webDir = Path.Combine(baseDir, "wwwroot"); // 静态文件(html, js)所在路径，与baseDir不同
     var conf = new ConfigurationBuilder()
       .SetBasePath(baseDir) // !!读取文件 appsettings.json 之前，先设置源文件路径
       .AddJsonFile("appsettings.json")
       .Build();
     var userSettings = conf.GetSection("UserSettings");
     userSettings["webDir"] = webDir;
-    userSettings["userDir"] = Path.Combine(baseDir ?? "", "uroot"); // IIS 情况下的定位
+    userSettings["userDir"] = Path.Combine(baseDir, "uroot"); // IIS 情况下的定位
 
     // 异常处理
     app.UseExceptionHandler(ExceptionHandler.Handle);
 
     // 显示启动参数
-    Logger.Info(app, $" ==== {conf!["name"]} starting at [{conf["urls"]}] ==== ");
+    Logger.Info(app, $" ==== {conf["name"]} starting at [{conf["urls"]}] ==== ");
     Logger.Info(app, $"baseDir: {baseDir}");
     Logger.Info(app, $"webDir: {webDir}");
 
     // 响应 '/Version'
-    app.MapGet("/Version", () => conf!["name"]);
+    app.MapGet("/Version", () => conf["name"]);
     // 将UserSettings.Interfaces.*映射为 Web API
     app.MapInterfaces(userSettings, "/ApiList"); 
 

@@ -166,13 +166,11 @@ namespace FileServer
                 {
                     fs.Close();
                 }
-                fs = null;
                 return "ok";
             }
             catch (Exception ex)
             {
-                string result = ex.Message;                
-                return result;
+                return ex.Message;
             }
         }        
     }

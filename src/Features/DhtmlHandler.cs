@@ -58,7 +58,7 @@ namespace FileServer.Features {
       var m = reg.Match(sub);
       if (m.Success && m.Groups.Count > 1) {
         string link = m.Groups[1].Value;
-        link = (link[0] == '"' || link[0] == '\'') ? link.Substring(1, link.Length - 1 - 1) : link; // exclude 双引号
+        link = (link[0] == '"' || link[0] == '\'') ? link.Substring(1, link.Length - 2) : link; // 去掉引号
         string path = WebDir + "/" + link;
         if (File.Exists(path)) {
           // 文件修改时间差（s）

@@ -7,13 +7,10 @@ namespace FileServer.Interfaces {
 
     public BaseInterface(IConfiguration conf) => this.conf = conf;
     protected async Task<string> GetRequestBody(HttpRequest req) {
-      string json = await new StreamReader(req.Body).ReadToEndAsync();
-      return json;
+      return await new StreamReader(req.Body).ReadToEndAsync();
     }
     protected T? Cast<T>(object obj) {
-      var t = JsonSerializer.Deserialize<T>(JsonSerializer.Serialize(obj));
-      if (t == null) { return default; }
-      return t;
+      return JsonSerializer.Deserialize<T>(JsonSerializer.Serialize(obj));
     }
   }
 }
