@@ -155,16 +155,11 @@ namespace FileServer
             try
             {
                 string fileFullName = ResolveUnderRoot(file);
-                System.IO.Stream fs = System.IO.File.OpenWrite(fileFullName);
-                try
+                using (System.IO.Stream fs = System.IO.File.OpenWrite(fileFullName))
                 {
                     fs.Position = begin;
                     fs.Write(data, 0, (int)len);
                     fs.Flush();
-                }
-                finally
-                {
-                    fs.Close();
                 }
                 return "ok";
             }
